@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Threading.Tasks;
+using JalreZa.Business;
 using JalreZa.Serialization.Mobile;
 using JalreZa.Services;
 using JalreZa.Transport.Client;

@@ -2,6 +2,7 @@ using System;
 using System.Runtime.Serialization;
 using System.Threading.Tasks;
 using JalreZa.Business;
+using JalreZa.Business.FieldManager;
 using JalreZa.Data;
 using JalreZa.ExceptionReporting;
 using JalreZa.Services;

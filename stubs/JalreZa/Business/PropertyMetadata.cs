@@ -1,0 +1,55 @@
+// Stands in for the JalreZa framework: metadata that a property is registered with.
+namespace JalreZa.Business
+{
+    public abstract class PropertyMetadata
+    {
+        /// <summary>
+        /// Whether the behaviour that the metadata type names applies to the property.
+        /// </summary>
+        internal virtual bool Enabled => true;
+
+        /// <summary>
+        /// Whether the property is loaded from fetched rows (FetchValues, DataMapper.GetMappings).
+        /// </summary>
+        public sealed class Fetch : PropertyMetadata
+        {
+            public Fetch(bool fetch)
+            {
+                IsFetched = fetch;
+            }
+
+            public bool IsFetched { get; }
+
+            internal override bool Enabled => IsFetched;
+        }
+
+        /// <summary>
+        /// Which status a change of the property tracks. A property registered without it tracks
+        /// dirtiness and validity.
+        /// </summary>
+        public sealed class TrackStatus : PropertyMetadata
+        {
+            public TrackStatus(bool trackNew, bool trackDirty, bool trackValid)
+            {
+                TrackNew = trackNew;
+                TrackDirty = trackDirty;
+                TrackValid = trackValid;
+            }
+
+            /// <summary>
+            /// Whether a change marks the object new; no property of the library asks for it.
+            /// </summary>
+            public bool TrackNew { get; }
+
+            /// <summary>
+            /// Whether a change marks the object changed.
+            /// </summary>
+            public bool TrackDirty { get; }
+
+            /// <summary>
+            /// Whether a change checks the property's rules again.
+            /// </summary>
+            public bool TrackValid { get; }
+        }
+    }
+}
