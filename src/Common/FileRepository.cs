@@ -469,6 +469,8 @@ namespace JalreZa.Library.Common
         // Initialize properties.
         this.ServerFileID = serverFileID;
         this.FileOffset = 0;
+        // Int64.MinValue makes the first server call read the size from storage.
+        this.FileSize = Int64.MinValue;
       }
       private DownloadFileCommand(SerializationInfo info, StreamingContext context) : base(info, context) { }
 
