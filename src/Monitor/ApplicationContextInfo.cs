@@ -32,6 +32,11 @@ namespace JalreZa.Library.Monitor
         /// Every lookup and store shares this one instance.
         /// </summary>
         private static readonly object _emptyParameterKey = new object();
+        /// <summary>
+        /// Stands in for a null dial parameter: the dials' dictionaries take only Parameter[] keys,
+        /// and the server reads a null parameter as an empty list too.
+        /// </summary>
+        private static readonly Parameter[] _emptyDialParameters = new Parameter[0];
 
         /// <summary>
         /// Creates an instance of the object.
@@ -119,7 +124,7 @@ namespace JalreZa.Library.Monitor
         private object GetData(ApplicationContextDataType dataType, string code, object parameter)
         {
             if (parameter == null)
-                parameter = _emptyParameterKey;
+                parameter = dataType == ApplicationContextDataType.Dials ? _emptyDialParameters : _emptyParameterKey;
 
             if (_data == null)
                 return null;
@@ -193,7 +198,7 @@ namespace JalreZa.Library.Monitor
         private void SetData(ApplicationContextDataType dataType, string code, object parameter, object data)
         {
             if (parameter == null)
-                parameter = _emptyParameterKey;
+                parameter = dataType == ApplicationContextDataType.Dials ? _emptyDialParameters : _emptyParameterKey;
 
             if (_data == null)
                 _data = new Dictionary<ApplicationContextDataType, Dictionary<string, IDictionary>>();

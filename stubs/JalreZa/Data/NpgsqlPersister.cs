@@ -17,7 +17,8 @@ namespace JalreZa.Data
     public sealed class NpgsqlPersister : IPersister
     {
         /// <summary>
-        /// Rows keyed by the mapped column names (all columns without mappings).
+        /// Rows keyed by the mapped column names (all columns without mappings); a database null
+        /// reads as null.
         /// </summary>
         public DataMap[] Fetch(string connectionStringCode, string procedureName, int timeout, DataMapping[] mappings, DataMap parameters)
         {
@@ -26,19 +27,14 @@ namespace JalreZa.Data
             {
                 using (NpgsqlDataReader reader = command.ExecuteReader())
                 {
+                    (string Name, int Ordinal)[] columns = mappings == null || mappings.Length == 0
+                        ? Enumerable.Range(0, reader.FieldCount).Select(i => (reader.GetName(i), i)).ToArray()
+                        : mappings.Select(m => (m.Name, reader.GetOrdinal(m.Name))).ToArray();
                     while (reader.Read())
                     {
-                        var row = new DataMap(reader.FieldCount);
-                        if (mappings == null || mappings.Length == 0)
-                        {
-                            for (int i = 0; i < reader.FieldCount; i++)
-                                row[reader.GetName(i)] = reader.GetValue(i);
-                        }
-                        else
-                        {
-                            foreach (DataMapping mapping in mappings)
-                                row[mapping.Name] = reader.GetValue(reader.GetOrdinal(mapping.Name));
-                        }
+                        var row = new DataMap(columns.Length);
+                        foreach ((string name, int ordinal) in columns)
+                            row[name] = reader.IsDBNull(ordinal) ? null : reader.GetValue(ordinal);
                         rows.Add(row);
                     }
                 }
