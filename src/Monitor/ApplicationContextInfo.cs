@@ -28,8 +28,8 @@ namespace JalreZa.Library.Monitor
         private ApplicationContext.ExecutionLocations _executionLocation = ApplicationContext.ExecutionLocations.Server;
 
         /// <summary>
-        /// Stands in for a null parameter, because the dictionaries below cannot use null as a key.
-        /// Every lookup and store shares this one instance.
+        /// Stands in for a null parameter of data other than dials, because the dictionaries below
+        /// cannot use null as a key. Every such lookup and store shares this one instance.
         /// </summary>
         private static readonly object _emptyParameterKey = new object();
         /// <summary>

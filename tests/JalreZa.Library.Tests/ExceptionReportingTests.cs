@@ -24,7 +24,7 @@ namespace JalreZa.Library.Tests
 
             Assert.Single(await StoredAsync(direct));
             ExceptionReportInfo[] stored = null;
-            await WaitUntilAsync(() => (stored = StoredAsync(background).Result).Length == 1);
+            await WaitUntilAsync(async () => (stored = await StoredAsync(background)).Length == 1);
             ExceptionReport report = await ExceptionReportDownloadCommand.ExecuteAsync(stored[0].IDExceptionReport);
             Assert.Equal(background, report.ExceptionInfo.Message);
             Assert.Equal("TESTS", stored[0].ApplicationCode);
@@ -62,6 +62,23 @@ namespace JalreZa.Library.Tests
             reporter.FinishProcessing();
             Assert.Empty(new QueuingExceptionReporter(new MobileFormatter()).Requests);
             Assert.Equal(new[] { "Exceptions.xml" }, Directory.GetFiles(ExceptionsPath).Select(Path.GetFileName));
+        }
+
+        [Fact]
+        public void UnreadableIndexIsReplacedWhenTheNextReportIsQueued()
+        {
+            if (Directory.Exists(ExceptionsPath))
+                Directory.Delete(ExceptionsPath, true);
+            Directory.CreateDirectory(ExceptionsPath);
+            File.WriteAllText(Path.Combine(ExceptionsPath, "Exceptions.xml"), "not xml");
+            string message = NewMessage("after a broken index");
+
+            var reporter = new QueuingExceptionReporter(new MobileFormatter());
+            Assert.Empty(reporter.Requests);
+            reporter.FinishProcessing();
+            reporter.Report(NewReport(message));
+
+            Assert.Equal(message, new QueuingExceptionReporter(new MobileFormatter()).Requests.Single().Message);
         }
 
         [Fact]

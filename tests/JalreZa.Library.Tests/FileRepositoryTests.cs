@@ -19,10 +19,10 @@ namespace JalreZa.Library.Tests
         /// <summary>
         /// Adds the request the way a program does: it processes the next request whenever one is added.
         /// </summary>
-        private static FileRequest AddProcessed(int fileID, string fileName, FileRequestType type, List<FileRequestStateType> changes = null)
+        private static FileRequest AddProcessed(int fileID, string fileName, FileRequestType type, List<(FileRequestStateType, bool)> changes = null)
         {
             EventHandler process = (s, e) => FileRepository.ProcessNext();
-            EventHandler<FileRequestStateChangedEventArgs> changed = (s, e) => changes?.Add(e.State);
+            EventHandler<FileRequestStateChangedEventArgs> changed = (s, e) => changes?.Add((e.State, FileRepository.IsFileProcessing));
             FileRepository.FileRequestAdded += process;
             FileRepository.FileRequestChanged += changed;
             try
@@ -41,12 +41,12 @@ namespace JalreZa.Library.Tests
         {
             string source = NewClientFile(2 * BlockSize + 300);
             string target = FileRepository.GetRandomTempFileName();
-            var changes = new List<FileRequestStateType>();
+            var changes = new List<(FileRequestStateType, bool)>();
 
             FileRequest upload = AddProcessed(101, source, FileRequestType.Upload, changes);
             FileRequest download = AddProcessed(101, target, FileRequestType.Download);
 
-            Assert.Equal(new[] { FileRequestStateType.Processing, FileRequestStateType.Done }, changes);
+            Assert.Equal(new[] { (FileRequestStateType.Processing, true), (FileRequestStateType.Done, false) }, changes);
             Assert.Equal(FileRequestStateType.Done, upload.State);
             Assert.Equal(FileRequestStateType.Done, download.State);
             Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(target));

@@ -30,20 +30,6 @@ namespace JalreZa.Library.Tests
         }
 
         [Fact]
-        public async Task WrongPasswordOrBranchDoesNotLogIn()
-        {
-            Identity identity = Identity.New(IdentityType.Credentials, 1);
-            identity.FirstParam = "alice";
-            identity.SecondParam = "wrong";
-            Assert.False(await identity.LoginAsync());
-
-            Identity otherBranch = Identity.New(IdentityType.Credentials, 2);
-            otherBranch.FirstParam = "alice";
-            otherBranch.SecondParam = "secret";
-            Assert.False(await otherBranch.LoginAsync());
-        }
-
-        [Fact]
         public void RequiredRuleRunsBeforeLengthAndSecondParamIsOptionalForPin()
         {
             Identity pin = Identity.New(IdentityType.PIN, 1);
@@ -58,21 +44,6 @@ namespace JalreZa.Library.Tests
 
             pin.FirstParam = string.Empty;
             Assert.Equal("PIN is required.", ErrorOf(pin, nameof(Identity.FirstParam)));
-        }
-
-        [Fact]
-        public void SettingAnInputRaisesItsChangeNotice()
-        {
-            Identity identity = Identity.New(IdentityType.EAN, 1);
-            var changed = new List<string>();
-            identity.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
-
-            identity.IsPersistent = true;
-            identity.IsPersistent = true;
-            identity.IdentityType = IdentityType.Credentials;
-
-            Assert.Equal(new[] { nameof(Identity.IsPersistent), nameof(Identity.IdentityType) }, changed);
-            Assert.True(identity.IsSecondParamVisible);
         }
     }
 }

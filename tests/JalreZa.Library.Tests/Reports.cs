@@ -9,9 +9,11 @@ namespace JalreZa.Library.Tests
     {
         public static string NewMessage(string text) => $"{text} {Guid.NewGuid():N}";
 
-        public static async Task WaitUntilAsync(Func<bool> condition)
+        public static Task WaitUntilAsync(Func<bool> condition) => WaitUntilAsync(() => Task.FromResult(condition()));
+
+        public static async Task WaitUntilAsync(Func<Task<bool>> condition)
         {
-            for (var waited = 0; !condition(); waited += 50)
+            for (var waited = 0; !await condition(); waited += 50)
             {
                 if (waited > 20000)
                     throw new TimeoutException("The condition was not met in time.");
