@@ -36,6 +36,7 @@ namespace JalreZa.Library.Tests
             ServiceProvider.RegisterService<IPersisterStatementLogger>(new PersisterStatementLogger());
             ServiceProvider.RegisterService<ISerializationFormatter>(new MobileFormatter());
             ServiceProvider.RegisterService<IExceptionPersister>(new DefaultExceptionPersister(new XmlExceptionReportFormatter(), persister));
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => FileRepository.DeleteTempDirectory();
         }
     }
 }
