@@ -122,7 +122,7 @@ namespace JalreZa.Business
         {
             foreach (IPropertyInfo property in FieldProperties)
             {
-                if ((property.GetMetadata<PropertyMetadata.Fetch>()?.Enabled ?? true) && map.TryGetValue(property.Name, out object value))
+                if (PropertyMetadata.IsEnabled<PropertyMetadata.Fetch>(property) && map.TryGetValue(property.Name, out object value))
                     LoadPropertyValue(property, DataMapper.ConvertValue(value, property));
             }
         }

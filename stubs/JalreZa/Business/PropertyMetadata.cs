@@ -1,4 +1,6 @@
 // Stands in for the JalreZa framework: metadata that a property is registered with.
+using JalreZa.Business.FieldManager;
+
 namespace JalreZa.Business
 {
     public abstract class PropertyMetadata
@@ -7,6 +9,15 @@ namespace JalreZa.Business
         /// Whether the behaviour that the metadata type names applies to the property.
         /// </summary>
         internal virtual bool Enabled => true;
+
+        /// <summary>
+        /// Whether the behaviour of TMetadata applies to the property; it does unless the property
+        /// was registered with a TMetadata that turns it off.
+        /// </summary>
+        internal static bool IsEnabled<TMetadata>(IPropertyInfo property) where TMetadata : PropertyMetadata
+        {
+            return property.GetMetadata<TMetadata>()?.Enabled ?? true;
+        }
 
         /// <summary>
         /// Whether the property is loaded from fetched rows (FetchValues, DataMapper.GetMappings).

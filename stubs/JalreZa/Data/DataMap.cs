@@ -51,7 +51,7 @@ namespace JalreZa.Data
         {
             Type type = target is IBusinessList list ? list.ItemType : target.GetType();
             return PropertyInfoManager.GetRegisteredProperties(type)
-                .Where(p => p.GetMetadata<TMetadata>()?.Enabled ?? true)
+                .Where(PropertyMetadata.IsEnabled<TMetadata>)
                 .Select(p => new DataMapping(p.Name))
                 .ToArray();
         }
