@@ -811,11 +811,11 @@ namespace JalreZa.Library.Common
     /// </summary>
     private static void PushRequestToQueue(FileRequest fileRequest, Int32 index)
     {
+      // Change state of file request to pending. A request that is still queued keeps its place.
+      fileRequest.ChangeState(FileRequestStateType.Pending);
       // If request is not already in queue, then add it and raise event for starting file processing.
       if (!_fileRequestQueue.Contains(fileRequest))
       {
-        // Change state of file request to pending.
-        fileRequest.ChangeState(FileRequestStateType.Pending);
         // Add file request to queue.
         _fileRequestQueue.Insert(index, fileRequest);
         // Start file processing.

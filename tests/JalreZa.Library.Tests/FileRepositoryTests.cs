@@ -74,6 +74,14 @@ namespace JalreZa.Library.Tests
             FileRepository.ProcessNext();
             Assert.Equal(FileRequestStateType.Done, request.State);
             Assert.Equal(File.ReadAllBytes(source), FileRepository.DirectDownloadFile(102));
+
+            request = FileRepository.FileRequests.AddNew(110, source, FileRequestType.Upload);
+            FileRepository.CancelFileRequest(request);
+            FileRepository.RestartFileRequest(request);
+            Assert.Equal(FileRequestStateType.Pending, request.State);
+            FileRepository.ProcessNext();
+            Assert.Equal(FileRequestStateType.Done, request.State);
+            Assert.Equal(File.ReadAllBytes(source), FileRepository.DirectDownloadFile(110));
         }
     
         [Fact]
