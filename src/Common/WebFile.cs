@@ -101,7 +101,7 @@ namespace JalreZa.Library.Common
     /// Takes the filename value from Content-Disposition, with or without quotes.
     /// </summary>
     static System.Text.RegularExpressions.Regex _fileName =
-        new System.Text.RegularExpressions.Regex("filename=\"?(?<FileName>[^\"]+)\"?",
+        new System.Text.RegularExpressions.Regex("filename=\"?(?<FileName>[^\";]+)\"?",
             System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
     #region Constructors

@@ -23,6 +23,10 @@ namespace JalreZa.Library.Tests
             string fileName = FileRepository.GetRandomTempFileName();
             WebFile.DownloadFile(uri, fileName);
             Assert.Equal("hello web", File.ReadAllText(fileName));
+
+            info = new WebFileInfo(new Uri(server.Add("files/summary", "x", "text/csv", "attachment; filename=summary.csv; filename*=UTF-8''summary.csv")));
+            Assert.Equal("summary.csv", info.Name);
+            Assert.Equal("csv", info.Extension);
         }
 
         [Fact]
