@@ -34,6 +34,7 @@ namespace JalreZa.Library.Monitor
             {
                  using HttpClient httpClient = new HttpClient() { Timeout = TimeSpan.FromSeconds(15) };
                 using HttpResponseMessage httpResponse = await httpClient.GetAsync(url).ConfigureAwait(false);
+                httpResponse.EnsureSuccessStatusCode();
                 string response = await httpResponse.Content.ReadAsStringAsync().ConfigureAwait(false);
                 // int.MinValue means the setting is absent, and the response text is used
                 // unchanged.
@@ -46,8 +47,8 @@ namespace JalreZa.Library.Monitor
             }
             catch
             {
-                // Any network, timeout or parse failure yields an empty RequiredVersion instead of
-                // an exception.
+                // Any network, timeout, error status or parse failure yields an empty RequiredVersion
+                // instead of an exception.
                 return new ApplicationState();
             }
         }

@@ -5,7 +5,7 @@ using System.Text;
 namespace JalreZa.Library.Tests
 {
     /// <summary>
-    /// Serves fixed responses by path on a free port of 127.0.0.1; any other path is 404.
+    /// Serves fixed responses by path on a free port of 127.0.0.1; any other path is 404 with an HTML page.
     /// </summary>
     internal sealed class LocalHttpServer : IDisposable
     {
@@ -59,6 +59,7 @@ namespace JalreZa.Library.Tests
                 else
                 {
                     response.StatusCode = 404;
+                    await response.OutputStream.WriteAsync("<html>404 Not Found</html>"u8.ToArray());
                 }
                 response.Close();
             }
