@@ -45,5 +45,20 @@ namespace JalreZa.Library.Tests
             pin.FirstParam = string.Empty;
             Assert.Equal("PIN is required.", ErrorOf(pin, nameof(Identity.FirstParam)));
         }
+
+        [Fact]
+        public void ChangingTheTypeChecksTheSecondParamAgain()
+        {
+            Identity identity = Identity.New(IdentityType.Credentials, 2);
+            identity.FirstParam = "1234";
+            Assert.Equal("Password is required.", ErrorOf(identity, nameof(Identity.SecondParam)));
+            identity.IdentityType = IdentityType.PIN;
+            Assert.True(identity.CanLogin());
+            Assert.Equal(string.Empty, ErrorOf(identity, nameof(Identity.SecondParam)));
+
+            identity.IdentityType = IdentityType.Credentials;
+            Assert.False(identity.CanLogin());
+            Assert.Equal("Password is required.", ErrorOf(identity, nameof(Identity.SecondParam)));
+        }
     }
 }

@@ -98,8 +98,8 @@ namespace JalreZa.Business
         }
 
         /// <summary>
-        /// Stores the value, marks the object changed and checks the property's rules as its
-        /// TrackStatus says, and raises the change notice.
+        /// Stores the value, marks the object changed and checks the object's rules as the
+        /// property's TrackStatus says, and raises the change notice.
         /// </summary>
         protected void SetProperty<P>(IPropertyInfo<P> property, P value)
         {
@@ -111,7 +111,7 @@ namespace JalreZa.Business
             if (trackStatus?.TrackDirty ?? true)
                 IsDirty = true;
             if (trackStatus?.TrackValid ?? true)
-                ValidationRules.CheckRules(property);
+                ValidationRules.CheckRules();
             OnPropertyChanged(property);
         }
 

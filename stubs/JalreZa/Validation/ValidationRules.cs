@@ -107,11 +107,6 @@ namespace JalreZa.Validation
                 CheckRules(propertyName);
         }
 
-        public void CheckRules(IPropertyInfo property)
-        {
-            CheckRules(property.Name);
-        }
-
         /// <summary>
         /// The messages of the broken rules of the property, or of all properties for null.
         /// </summary>
