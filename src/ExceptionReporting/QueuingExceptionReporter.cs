@@ -73,7 +73,7 @@ namespace JalreZa.Library.ExceptionReporting
 
             try
             {
-                _requests.AddNew(exceptionReport);
+                lock (_stateLock) _requests.AddNew(exceptionReport);
             }
             catch (System.Runtime.Serialization.SerializationException)
             {

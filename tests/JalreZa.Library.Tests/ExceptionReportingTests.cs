@@ -65,6 +65,22 @@ namespace JalreZa.Library.Tests
         }
 
         [Fact]
+        public async Task ReportsThatComeQuicklyAreAllUploaded()
+        {
+            if (Directory.Exists(ExceptionsPath))
+                Directory.Delete(ExceptionsPath, true);
+            string[] messages = Enumerable.Range(0, 300).Select(i => NewMessage("quick")).ToArray();
+
+            var reporter = new QueuingExceptionReporter(new MobileFormatter());
+            foreach (string message in messages)
+                reporter.Report(NewReport(message));
+
+            await WaitUntilAsync(() => reporter.Requests.All(r => r.State == ExceptionReportRequestStateType.Done));
+            Assert.Equal(messages.Length, (await StoredAsync(messages)).Length);
+            reporter.FinishProcessing();
+        }
+
+        [Fact]
         public void UnreadableIndexIsReplacedWhenTheNextReportIsQueued()
         {
             if (Directory.Exists(ExceptionsPath))
