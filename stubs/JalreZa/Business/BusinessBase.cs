@@ -111,7 +111,7 @@ namespace JalreZa.Business
             if (trackStatus?.TrackDirty ?? true)
                 IsDirty = true;
             if (trackStatus?.TrackValid ?? true)
-                ValidationRules.CheckRules();
+                CheckRules();
             OnPropertyChanged(property);
         }
 

@@ -58,7 +58,7 @@ namespace JalreZa.Business
             public bool TrackDirty { get; }
 
             /// <summary>
-            /// Whether a change checks the property's rules again.
+            /// Whether a change checks the object's rules again.
             /// </summary>
             public bool TrackValid { get; }
         }
