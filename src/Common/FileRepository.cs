@@ -186,43 +186,49 @@ namespace JalreZa.Library.Common
         var cliFileName = cmd._clientFileName;
         var cliDeleteFile = cmd._deleteClientFile;
         var blockSize = FileStorageBlockSize;
-        using (var file = new FileStream(cliFileName, FileMode.Open, FileAccess.Read))
+        try
         {
-          // The length is cast to Int32, and offsets are Int32 too, so this loop assumes the file
-          // is below Int32.MaxValue bytes. A longer file gives a wrong length after the cast.
-          var fileLength = (Int32)file.Length;
-          var offset = 0;
-          var blockLength = 0;
-          var buffer = default(Byte[]);
-          // Send blocks.
-          while (offset < fileLength)
+          using (var file = new FileStream(cliFileName, FileMode.Open, FileAccess.Read))
           {
-            // The last block is trimmed to the bytes left, so every block but the last holds
-            // exactly FileStorageBlockSize bytes. Example: with a block size of 4096 and a file of
-            // 10000 bytes, blocks start at offsets 0, 4096 and 8192, and the last one is 1808
-            // bytes long.
-            blockLength = (offset + blockSize) > fileLength ? fileLength - offset : blockSize;
-            buffer = new Byte[blockLength];
-            cmd.FileData = buffer;
-            cmd.FileOffset = offset;
-            // The offset advances by the number of bytes actually read, not by blockLength. If
-            // Read returns fewer bytes, the next block starts where reading stopped, but the block
-            // just sent still carries a full-length buffer whose tail is zeros.
-            offset += file.Read(buffer, 0, blockLength);
-            // The same command instance is sent once per block. Only FileData and FileOffset
-            // change between calls, and ServerFileID and FileSize stay as the constructor set
-            // them.
-            DataPortal.Execute(cmd);
-            GC.Collect();
+            // The length is cast to Int32, and offsets are Int32 too, so this loop assumes the file
+            // is below Int32.MaxValue bytes. A longer file gives a wrong length after the cast.
+            var fileLength = (Int32)file.Length;
+            var offset = 0;
+            var blockLength = 0;
+            var buffer = default(Byte[]);
+            // Send blocks.
+            while (offset < fileLength)
+            {
+              // The last block is trimmed to the bytes left, so every block but the last holds
+              // exactly FileStorageBlockSize bytes. Example: with a block size of 4096 and a file of
+              // 10000 bytes, blocks start at offsets 0, 4096 and 8192, and the last one is 1808
+              // bytes long.
+              blockLength = (offset + blockSize) > fileLength ? fileLength - offset : blockSize;
+              buffer = new Byte[blockLength];
+              cmd.FileData = buffer;
+              cmd.FileOffset = offset;
+              // The offset advances by the number of bytes actually read, not by blockLength. If
+              // Read returns fewer bytes, the next block starts where reading stopped, but the block
+              // just sent still carries a full-length buffer whose tail is zeros.
+              offset += file.Read(buffer, 0, blockLength);
+              // The same command instance is sent once per block. Only FileData and FileOffset
+              // change between calls, and ServerFileID and FileSize stay as the constructor set
+              // them.
+              DataPortal.Execute(cmd);
+              GC.Collect();
+            }
           }
         }
-        // Delete temporary file.
-        if (cliDeleteFile)
+        finally
         {
-          // Errors while deleting the temporary copy are swallowed, so a failed delete never fails
-          // an upload that has already finished.
-          try { File.Delete(cliFileName); }
-          catch { }
+          // Delete temporary file.
+          if (cliDeleteFile)
+          {
+            // Errors while deleting the temporary copy are swallowed, so a failed delete never fails
+            // an upload, and the copy is deleted after a failed upload too.
+            try { File.Delete(cliFileName); }
+            catch { }
+          }
         }
       }
 

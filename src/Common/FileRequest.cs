@@ -167,9 +167,9 @@ namespace JalreZa.Library.Common
     protected override void OnPropertyChanged(string propertyName)
     {
       // On a background thread, notices are posted through the owning collection's AsyncOperation
-      // so bound listeners get them on its context. This assumes Parent is a
-      // FileRequestCollection; otherwise the cast yields null and the access throws.
-      if (System.Threading.Thread.CurrentThread.IsBackground && (Parent as FileRequestCollection).NotifyOperation != null)
+      // so bound listeners get them on its context. A request without that collection as Parent
+      // raises them directly.
+      if (System.Threading.Thread.CurrentThread.IsBackground && (Parent as FileRequestCollection)?.NotifyOperation != null)
         (Parent as FileRequestCollection).NotifyOperation.Post(OnPropertyChangedCallback, propertyName);
       else
         base.OnPropertyChanged(propertyName);

@@ -48,12 +48,12 @@ namespace JalreZa.Library.Common
       // FTP uses no default credentials; HTTP and HTTPS send the current user's credentials.
       if (uri.Scheme == Uri.UriSchemeFtp)
       {
-        var ftp = new WebClient();
+        using var ftp = new WebClient();
         ftp.DownloadFile(uri, fileName);
       }
       else
       {
-        var http = new WebClient()
+        using var http = new WebClient()
         {
           UseDefaultCredentials = true
         };
@@ -71,12 +71,12 @@ namespace JalreZa.Library.Common
 
       if (uri.Scheme == Uri.UriSchemeFtp)
       {
-        var ftp = new WebClient();
+        using var ftp = new WebClient();
         return ftp.DownloadData(uri);
       }
       else
       {
-        var http = new WebClient()
+        using var http = new WebClient()
         {
           UseDefaultCredentials = true
         };
@@ -183,6 +183,7 @@ namespace JalreZa.Library.Common
           {
             throw;
           }
+          errorResponse.Dispose();
         }
       }
     }

@@ -145,6 +145,10 @@ namespace JalreZa.Library.ExceptionReporting
                         _cancellationTokenSource = null;
                         _processing = false;
                     }
+
+                    // A report queued after the last search found the flag still set, so the
+                    // queue is looked at once more.
+                    if (request == null) Report();
                 });
             }
             else
@@ -153,6 +157,15 @@ namespace JalreZa.Library.ExceptionReporting
                 {
                     _processing = false;
                 }
+
+                // A report queued after the search above found the flag still set, so it is
+                // started here.
+                lock (_stateLock)
+                {
+                    request = _requests.FirstOrDefault(i => i.State == ExceptionReportRequestStateType.Pending);
+                }
+
+                if (request != null) Report();
             }
         }
 

@@ -82,6 +82,11 @@ namespace JalreZa.Library.Tests
             FileRepository.ProcessNext();
             Assert.Equal(FileRequestStateType.Done, request.State);
             Assert.Equal(File.ReadAllBytes(source), FileRepository.DirectDownloadFile(110));
+
+            request = FileRepository.FileRequests.AddNew(111, source, FileRequestType.Upload);
+            FileRepository.FileRequests.Remove(request);
+            Task.Run(FileRepository.ProcessNext).Wait();
+            Assert.Equal(FileRequestStateType.Done, request.State);
         }
     
         [Fact]
